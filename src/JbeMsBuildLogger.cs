@@ -21,7 +21,7 @@ namespace com.ibm.team.build.vsclient.msbuild
         private string solutionName = String.Empty;
         private string logFolder = String.Empty;
         private bool dataDumped = false;
-        private bool projectPushed = false;
+        private int projectPushed = 0;
 
 		public override void Initialize(IEventSource eventSource)
 		{
@@ -64,9 +64,8 @@ namespace com.ibm.team.build.vsclient.msbuild
                 solutionName = getName(e);
             else if (!e.TargetNames.Contains("_CompileTemporaryAssembly"))
             {
-                // This is one flag, not a count, so only one pop happens per set, however many
-                // starts set it in between.
-                projectPushed = true;
+                // Counts the pushes not yet popped, so each finished project pops once.
+                projectPushed++;
                 string name = getName(e);
 
                 // Projects are keyed by name, so repeated starts of the same project, or two
@@ -108,9 +107,9 @@ namespace com.ibm.team.build.vsclient.msbuild
             // A .sln finish writes every project file; Shutdown then skips writing again.
             if (e.ProjectFile.EndsWith(".sln"))
                 SerializeData();
-            else if (projectPushed)
+            else if (projectPushed > 0)
             {
-                projectPushed = false;
+                projectPushed--;
 
                 if (projectStack.Count > 0)
                     projectStack.Pop();
@@ -177,9 +176,9 @@ namespace com.ibm.team.build.vsclient.msbuild
         {
             if (path != null)
             {
-                // Only backslashes are split on, so "C:\src\App\App.csproj" gives "App.csproj",
-                // which keeps the extension.
-                char[] del = new char[] { '\\' };
+                // Backslashes and forward slashes are split on, so "C:\src\App\App.csproj" and
+                // "/src/App/App.csproj" give "App.csproj", which keeps the extension.
+                char[] del = new char[] { '\\', '/' };
                 string[] array = path.Split(del);
                 path = array[array.Length - 1];
 
