@@ -44,8 +44,10 @@ namespace com.ibm.team.build.vsclient.msbuild
             return start < 0 ? new string[0] : lines.Skip(start + 1).TakeWhile(l => l != "--- " + name + " End ---").ToArray();
         }
 
-        private void AssertLogs(string logFolder, string solutionName)
+        // Checks the files that a build of a.proj, given the log folder "logs", wrote.
+        private void AssertLogs(string solutionName)
         {
+            string logFolder = Path.Combine(dir, "logs");
             Assert.Equal(new[] { "a.proj.jbemslog", "b.proj.jbemslog", "c.proj.jbemslog" },
                 Directory.GetFiles(logFolder).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Empty(Directory.GetFiles(dir, "*.jbemslog"));
@@ -100,7 +102,7 @@ namespace com.ibm.team.build.vsclient.msbuild
 
             Build("a.proj", "logs");
 
-            AssertLogs(Path.Combine(dir, "logs"), "");
+            AssertLogs("");
         }
 
         [Fact]
@@ -127,7 +129,7 @@ namespace com.ibm.team.build.vsclient.msbuild
 
             Build("all.sln", "logs");
 
-            AssertLogs(Path.Combine(dir, "logs"), "all.sln");
+            AssertLogs("all.sln");
         }
     }
 }
