@@ -21,7 +21,7 @@ namespace com.ibm.team.build.vsclient.msbuild
         private string solutionName = String.Empty;
         private string logFolder = String.Empty;
         private bool dataDumped = false;
-        private int projectPushed = 0;
+        private HashSet<int> projectPushed = new HashSet<int>();
 
 		public override void Initialize(IEventSource eventSource)
 		{
@@ -64,8 +64,9 @@ namespace com.ibm.team.build.vsclient.msbuild
                 solutionName = getName(e);
             else if (!e.TargetNames.Contains("_CompileTemporaryAssembly"))
             {
-                // Counts the pushes not yet popped, so each finished project pops once.
-                projectPushed++;
+                // Records the pushed start, so only its own finish pops; the finish of a skipped
+                // temporary-assembly build pops nothing.
+                projectPushed.Add(e.BuildEventContext.ProjectContextId);
                 string name = getName(e);
 
                 // Projects are keyed by name, so repeated starts of the same project, or two
@@ -107,10 +108,8 @@ namespace com.ibm.team.build.vsclient.msbuild
             // A .sln finish writes every project file; Shutdown then skips writing again.
             if (e.ProjectFile.EndsWith(".sln"))
                 SerializeData();
-            else if (projectPushed > 0)
+            else if (projectPushed.Remove(e.BuildEventContext.ProjectContextId))
             {
-                projectPushed--;
-
                 if (projectStack.Count > 0)
                     projectStack.Pop();
             }

@@ -17,11 +17,12 @@ namespace com.ibm.team.build.vsclient.msbuild
             Directory.Delete(dir, true);
         }
 
-        // a builds b and b builds c through the MSBuild task; a warns and fails after its call.
+        // a builds b and b builds c through the MSBuild task; b then builds its own temporary assembly, and
+        // a and b warn, and a fails, after their calls.
         private void WriteProjects()
         {
             File.WriteAllText(Path.Combine(dir, "a.proj"), "<Project><Target Name=\"Build\"><MSBuild Projects=\"b.proj\" /><Warning Text=\"warn a\" /><Error Text=\"err a\" /></Target></Project>");
-            File.WriteAllText(Path.Combine(dir, "b.proj"), "<Project><Target Name=\"Build\"><MSBuild Projects=\"c.proj\" /><Warning Text=\"warn b\" /></Target></Project>");
+            File.WriteAllText(Path.Combine(dir, "b.proj"), "<Project><Target Name=\"Build\"><MSBuild Projects=\"c.proj\" /><MSBuild Projects=\"b.proj\" Targets=\"_CompileTemporaryAssembly\" Properties=\"Tmp=1\" /><Warning Text=\"warn b\" /></Target><Target Name=\"_CompileTemporaryAssembly\" /></Project>");
             File.WriteAllText(Path.Combine(dir, "c.proj"), "<Project><Target Name=\"Build\"><Warning Text=\"warn c\" /></Target></Project>");
         }
 
