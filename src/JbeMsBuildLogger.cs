@@ -21,7 +21,7 @@ namespace com.ibm.team.build.vsclient.msbuild
         private string solutionName = String.Empty;
         private string logFolder = String.Empty;
         private bool dataDumped = false;
-        private HashSet<int> projectPushed = new HashSet<int>();
+        private HashSet<int> pushedContextIds = new HashSet<int>();
 
 		public override void Initialize(IEventSource eventSource)
 		{
@@ -66,7 +66,7 @@ namespace com.ibm.team.build.vsclient.msbuild
             {
                 // Records the pushed start, so only its own finish pops; the finish of a skipped
                 // temporary-assembly build pops nothing.
-                projectPushed.Add(e.BuildEventContext.ProjectContextId);
+                pushedContextIds.Add(e.BuildEventContext.ProjectContextId);
                 string name = getName(e);
 
                 // Projects are keyed by name, so repeated starts of the same project, or two
@@ -108,7 +108,7 @@ namespace com.ibm.team.build.vsclient.msbuild
             // A .sln finish writes every project file; Shutdown then skips writing again.
             if (e.ProjectFile.EndsWith(".sln"))
                 SerializeData();
-            else if (projectPushed.Remove(e.BuildEventContext.ProjectContextId))
+            else if (pushedContextIds.Remove(e.BuildEventContext.ProjectContextId))
             {
                 if (projectStack.Count > 0)
                     projectStack.Pop();
