@@ -165,8 +165,8 @@ namespace com.ibm.team.build.vsclient.msbuild
             // is used instead.
             if (e.Properties != null)
                 foreach (object item in e.Properties)
-                    if (item is DictionaryEntry && "MSBuildProjectName".Equals(((DictionaryEntry)item).Key.ToString()))
-                        return ((DictionaryEntry)item).Value.ToString();
+                    if (item is DictionaryEntry entry && "MSBuildProjectName".Equals(entry.Key.ToString()))
+                        return entry.Value.ToString();
 
             return getName(e.ProjectFile);
         }
