@@ -177,11 +177,9 @@ namespace com.ibm.team.build.vsclient.msbuild
             {
                 // Backslashes and forward slashes are split on, so "C:\src\App\App.csproj" and
                 // "/src/App/App.csproj" give "App.csproj", which keeps the extension.
-                char[] del = new char[] { '\\', '/' };
-                string[] array = path.Split(del);
-                path = array[array.Length - 1];
+                string[] segments = path.Split('\\', '/');
 
-                return path;
+                return segments[segments.Length - 1];
             }
 
             // A null path gives an empty name, which would produce the file ".jbemslog".
